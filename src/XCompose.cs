@@ -27,6 +27,7 @@ namespace XCompose
         ToolStripMenuItem miTopMost;
         ToolStripMenuItem miLicense;
         ConsoleWindow consoleWnd;
+        SynchronizationContext ui; // 气泡在 UI 线程弹出(发帖动作在线程池里通知)
 
         #region 控制台窗口
 
@@ -94,6 +95,7 @@ namespace XCompose
         public TrayApp(Config cfg)
         {
             this.cfg = cfg;
+            ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
 
             hotkeyWnd = new HotkeyWindow();
             hotkeyWnd.HotkeyPressed += delegate() { DoCompose(); };
@@ -254,8 +256,11 @@ namespace XCompose
 
         void NotifyViaTray(string title, string msg, bool error)
         {
-            try { tray.ShowBalloonTip(5000, title, msg, error ? ToolTipIcon.Error : ToolTipIcon.Info); }
-            catch { }
+            ui.Post(delegate
+            {
+                try { tray.ShowBalloonTip(5000, title, msg, error ? ToolTipIcon.Error : ToolTipIcon.Info); }
+                catch { }
+            }, null);
         }
 
         // 图标:优先程序目录下的 XCompose.ico;缺失或无法加载时回退系统图标
@@ -285,7 +290,9 @@ namespace XCompose
         public event Action HotkeyPressed;
         public HotkeyWindow()
         {
-            CreateHandle(new CreateParams());
+            CreateParams cp = new CreateParams();
+            cp.Caption = "XComposeHotkey";
+            CreateHandle(cp);
         }
         protected override void WndProc(ref Message m)
         {
