@@ -367,7 +367,7 @@ namespace XCompose
                 {
                     lines.Add("[3] 热键占用检测: " + cfg.HotKey + " 已被其他程序占用,请换键");
                 }
-                probe.DestroyHandle();
+                try { probe.DestroyHandle(); } catch { } // Mono 的 X11 驱动销毁非控件 NativeWindow 时抛 InvalidCastException
             }
             else
             {
