@@ -72,7 +72,9 @@ namespace XCompose.Tests
         public void ExitFromTheTrayMenuEndsTheProgram()
         {
             Desk.Reset();
-            Process panel = Process.GetProcessesByName("trayer").Length > 0 ? null
+            Process search = Process.Start("xdotool", "search --class trayer");
+            search.WaitForExit();
+            Process panel = search.ExitCode == 0 ? null // this display has its tray already
                 : Process.Start("trayer", "--edge top --align right --widthtype pixel --width 100 --height 24");
             Process app = Process.Start("mono", "\"" + typeof(TrayApp).Assembly.Location + "\" --quiet");
             try
