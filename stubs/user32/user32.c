@@ -119,8 +119,9 @@ static void *pump_loop(void *unused)
             if (ev.type != KeyPress && ev.type != KeyRelease) continue;
             for (i = 0; i < nkeys; i++) {
                 HotKey *k = &keys[i];
-                if (k->code != ev.xkey.keycode || k->xmods != (ev.xkey.state & ~(LockMask | Mod2Mask))) continue;
-                if (ev.type == KeyRelease) { k->down = 0; continue; }
+                if (k->code != ev.xkey.keycode) continue;
+                if (ev.type == KeyRelease) { k->down = 0; continue; } /* the modifiers may be up first */
+                if (k->xmods != (ev.xkey.state & ~(LockMask | Mod2Mask))) continue;
                 if (!(k->down && (k->mods & MOD_NOREPEAT))) post_hotkey(k);
                 k->down = 1;
             }

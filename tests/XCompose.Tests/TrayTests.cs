@@ -39,13 +39,16 @@ namespace XCompose.Tests
         }
 
         [Fact]
-        public void HotkeyPressRunsComposeAndMissingChromeUsesNoFreeUse()
+        public void EachHotkeyPressRunsComposeAndMissingChromeUsesNoFreeUse()
         {
             Desk.Reset();
             using (new Tray())
             {
-                PressHotkey();
-                Desk.WaitFor(() => Desk.Log().Contains("找不到 chrome.exe"), 5000, "the compose");
+                for (int press = 1; press <= 2; press++)
+                {
+                    PressHotkey();
+                    Desk.WaitFor(() => Desk.Log().Split('\n').Count(l => l.Contains("找不到 chrome.exe")) == press, 5000, "compose " + press);
+                }
                 Assert.Equal(3, License.Remaining());
             }
         }
