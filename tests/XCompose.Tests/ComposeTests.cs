@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -30,7 +31,9 @@ namespace XCompose.Tests
             Desk.Page(8000);
             using (Tray t = new Tray())
             {
+                t.Click("打开发帖窗口");
                 long h = OpenFromTray(t);
+                Assert.Contains("上一次触发还在执行,忽略本次", Desk.Log());
                 Assert.Contains("完成:物理 (120,90) 500x600 / 逻辑 500x600 @ (120,90)", Desk.Log());
                 Desk.WaitFor(() => License.Remaining() == 2, 2000, "one free use spent");
                 Assert.Equal("授权: 免费版(剩 2/3 次)", Tray.Run(() => (string)Desk.Call(t.App, "LicenseMenuText")));
@@ -82,6 +85,12 @@ namespace XCompose.Tests
             Assert.Equal(0, p.ExitCode);
             Assert.Contains("自动关闭完成", Desk.Log());
             Assert.Equal(2, License.Remaining());
+
+            License.ConsumeOne(); License.ConsumeOne();
+            p = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(TrayApp).Assembly.Location + "\" --compose --quiet") { UseShellExecute = false });
+            try { Desk.WaitFor(() => Desk.Log().Contains("--compose 拒绝"), 15000, "the licence gate"); }
+            finally { p.Kill(); }
+            Assert.Equal(1, Desk.Log().Split('\n').Count(l => l.Contains("已启动 Chrome")));
         }
 
         [Fact]
