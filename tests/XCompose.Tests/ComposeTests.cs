@@ -80,14 +80,14 @@ namespace XCompose.Tests
         {
             Desk.Reset(c => c.ChromePath = Desk.Chrome());
             Desk.Page(5000);
-            Process p = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(TrayApp).Assembly.Location + "\" --compose --quiet") { UseShellExecute = false });
+            Process p = Desk.StartProgram("--compose --quiet");
             Assert.True(p.WaitForExit(40000), "--compose did not end");
             Assert.Equal(0, p.ExitCode);
             Assert.Contains("自动关闭完成", Desk.Log());
             Assert.Equal(2, License.Remaining());
 
             License.ConsumeOne(); License.ConsumeOne();
-            p = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(TrayApp).Assembly.Location + "\" --compose --quiet") { UseShellExecute = false });
+            p = Desk.StartProgram("--compose --quiet");
             try { Desk.WaitFor(() => Desk.Log().Contains("--compose 拒绝"), 15000, "the licence gate"); }
             finally { p.Kill(); }
             Assert.Equal(1, Desk.Log().Split('\n').Count(l => l.Contains("已启动 Chrome")));

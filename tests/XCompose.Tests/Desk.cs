@@ -61,6 +61,12 @@ namespace XCompose.Tests
             Environment.SetEnvironmentVariable("XCOMPOSE_URL", new Uri(p).AbsoluteUri);
         }
 
+        // the program itself, as a user starts it
+        public static Process StartProgram(string args)
+        {
+            return Process.Start(new ProcessStartInfo("mono", "\"" + typeof(TrayApp).Assembly.Location + "\" " + args) { UseShellExecute = false });
+        }
+
         public static void KillChrome()
         {
             foreach (int pid in Win32.ChromePids())

@@ -19,7 +19,7 @@ namespace XCompose.Tests
             using (Tray t = new Tray())
             {
                 Assert.Contains("全局热键已注册: Ctrl+Alt+T", Desk.Log());
-                string[] items = Tray.Run(() => ((NotifyIcon)Desk.Get(t.App, "tray")).ContextMenuStrip.Items
+                string[] items = Tray.Run(() => t.Icon.ContextMenuStrip.Items
                     .Cast<ToolStripItem>().Select(i => i.Text).Where(s => s != "").ToArray());
                 Assert.Equal(new[] { "授权: 免费版(剩 3/3 次)", "升级永久版(¥9.9)", "控制台", "打开发帖窗口(Ctrl+Alt+T)",
                     "发帖后自动关闭窗口", "发帖窗口置顶", "开机自启", "退出" }, items);
@@ -79,7 +79,7 @@ namespace XCompose.Tests
             search.WaitForExit();
             Process panel = search.ExitCode == 0 ? null // this display has its tray already
                 : Process.Start("trayer", "--edge top --align right --widthtype pixel --width 100 --height 24");
-            Process app = Process.Start("mono", "\"" + typeof(TrayApp).Assembly.Location + "\" --quiet");
+            Process app = Desk.StartProgram("--quiet");
             try
             {
                 Desk.WaitFor(() => Desk.Log().Contains("全局热键已注册"), 15000, "the start");
