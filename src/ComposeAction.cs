@@ -348,14 +348,16 @@ namespace XCompose
                             Log.Info("UIA 探针启动失败(降级仅标题通道): " + ex.Message);
                         }
                     }
+                    // 非探针轮读不到 UIA,保留待确认的 UIA 信号,由下一次探针确认或清除。
+                    else if (lastSignal != null && lastSignal.StartsWith("UIA:")) continue;
                 }
 
                 if (signal != null)
                 {
                     // The close needs the identical signal string on consecutive rounds for at
                     // least 1500ms. Because rounds are 500ms apart, that takes at least four
-                    // matching observations. Any change in the text restarts the timer, and a miss
-                    // clears it.
+                    // matching title observations, or two consecutive UIA probes. Any change in the
+                    // text restarts the timer, and a miss clears it.
                     if (lastSignal != signal)
                     {
                         lastSignal = signal;
@@ -517,9 +519,9 @@ namespace XCompose
             foreach (long h in tops)
             {
                 string t = Win32.GetTitle((IntPtr)h) ?? "";
-                // A title containing the letter X in any case matches, as do the other keywords.
-                // The last match in enumeration order wins.
-                if (t.IndexOf("X", StringComparison.OrdinalIgnoreCase) >= 0 || t.IndexOf("撰写", StringComparison.Ordinal) >= 0 ||
+                // A title ending in the site name X (e.g. "... / X") matches, as do the other
+                // keywords. The last match in enumeration order wins.
+                if (t.EndsWith("X", StringComparison.Ordinal) || t.IndexOf("撰写", StringComparison.Ordinal) >= 0 ||
                     t.IndexOf("Post", StringComparison.OrdinalIgnoreCase) >= 0 || t.IndexOf("intent", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     t.IndexOf("已发送", StringComparison.Ordinal) >= 0 || t.IndexOf("发布失败", StringComparison.Ordinal) >= 0)
                 {

@@ -41,7 +41,7 @@ namespace XCompose
                     return;
                 }
                 consoleWnd = new ConsoleWindow();
-                consoleWnd.CfgProvider = delegate() { return Config.Load(Config.Path); };
+                consoleWnd.CfgProvider = delegate() { return cfg; }; // 与托盘菜单、发帖共用同一份配置
                 consoleWnd.CfgSaver = delegate(Config c)
                 {
                     c.Save();
@@ -81,7 +81,7 @@ namespace XCompose
             foreach (long h in wins)
             {
                 string t = Win32.GetTitle((IntPtr)h) ?? "";
-                if (t.IndexOf("X", StringComparison.OrdinalIgnoreCase) >= 0
+                if (t.EndsWith("X", StringComparison.Ordinal)
                     || t.IndexOf("intent", StringComparison.OrdinalIgnoreCase) >= 0
                     || t.IndexOf("撰写", StringComparison.Ordinal) >= 0
                     || t.IndexOf("Post", StringComparison.OrdinalIgnoreCase) >= 0)

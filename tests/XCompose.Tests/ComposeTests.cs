@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -72,6 +73,19 @@ namespace XCompose.Tests
                 t.Click("发帖后自动关闭窗口");
                 Desk.WaitFor(() => Desk.Log().Contains("发帖监视结束: AutoCloseAfterPost 开关已关闭"), 3000, "the watch to end");
                 Assert.True(Win32.IsWindow((IntPtr)h));
+
+                // another site's window, its title holding an x, is neither pinned nor adopted by the guard
+                string other = Path.Combine(Desk.Temp, "inbox.html");
+                File.WriteAllText(other, "<!doctype html><title>Inbox</title>");
+                Process.Start(Desk.Chrome(), "--new-window --app=" + new Uri(other).AbsoluteUri);
+                long inbox = 0;
+                Desk.WaitFor(() => (inbox = Win32.ListChromeTopWindows(Win32.ChromePids()).FirstOrDefault(w => w != h)) != 0
+                    && Win32.GetTitle((IntPtr)inbox) == "Inbox", 10000, "the other window");
+                Win32.CloseWindowGracefully((IntPtr)h);
+                Desk.WaitFor(() => !Win32.IsWindow((IntPtr)h), 5000, "the compose window to close");
+                t.Click("发帖窗口置顶");
+                Thread.Sleep(1200);
+                Assert.False(TopMost(inbox));
             }
         }
 

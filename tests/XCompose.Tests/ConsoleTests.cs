@@ -36,6 +36,8 @@ namespace XCompose.Tests
                 Desk.WaitFor(() => shown().Contains("\"topMost\":false"), 5000, "the state pushed back");
                 Assert.False(Config.Load(Config.Path).AlwaysOnTop);
                 Assert.False(Tray.Run(() => ((ToolStripMenuItem)Desk.Get(t.App, "miTopMost")).Checked));
+                t.Click("发帖后自动关闭窗口"); // the tray saves its config, the console's change kept
+                Assert.False(Config.Load(Config.Path).AlwaysOnTop);
 
                 Send("{\"t\":\"toggle\",\"k\":\"bogus\",\"v\":true}");
                 Send("[\"toggle\"]");
