@@ -454,7 +454,7 @@ namespace XCompose
 
         private static void GuardLoop()
         {
-            bool notTopped = true;
+            bool wasTopped = true;
             while (true)
             {
                 Thread.Sleep(500);
@@ -482,7 +482,7 @@ namespace XCompose
                     if (latest == 0) { continue; }
                     lock (_lock) { _hwnd = latest; h = latest; }
                     Log.Info("置顶守卫: 窗口句柄失效，重新定位到 0x" + latest.ToString("X"));
-                    notTopped = true;
+                    wasTopped = true;
                 }
 
                 try
@@ -496,15 +496,15 @@ namespace XCompose
                         // 复验：回读扩展样式确认置顶已生效。
                         int exStyleAfter = Win32.GetWindowLong((IntPtr)h, GWL_EXSTYLE);
                         bool retopped = (exStyleAfter & WS_EX_TOPMOST) != 0;
-                        if (notTopped) Log.Info("置顶守卫: 检测到 TOPMOST 丢失(hwnd=0x" + h.ToString("X") + ")，已即时恢复" + (retopped ? "" : "(未生效，下轮重试)"));
-                        // notTopped tracks whether topmost was held before. The "lost" message is
+                        if (wasTopped) Log.Info("置顶守卫: 检测到 TOPMOST 丢失(hwnd=0x" + h.ToString("X") + ")，已即时恢复" + (retopped ? "" : "(未生效，下轮重试)"));
+                        // wasTopped tracks whether topmost was held before. The "lost" message is
                         // logged only on the first loss after a held state, which avoids repeating
                         // it every 500ms.
-                        notTopped = retopped;
+                        wasTopped = retopped;
                     }
                     else
                     {
-                        notTopped = true;
+                        wasTopped = true;
                     }
                 }
                 catch { }
