@@ -50,9 +50,9 @@ namespace XCompose
             string chrome = ChromeResolver.Resolve(cfg.ChromePath);
             if (chrome == null)
             {
-                string m0 = "找不到 chrome.exe。请在 XCompose.config.json 的 ChromePath 填入 chrome.exe 完整路径。";
-                Log.Error(m0);
-                Notify("X 快速发帖:找不到 Chrome", m0, true);
+                string msg = "找不到 chrome.exe。请在 XCompose.config.json 的 ChromePath 填入 chrome.exe 完整路径。";
+                Log.Error(msg);
+                Notify("X 快速发帖:找不到 Chrome", msg, true);
                 return false;
             }
 
@@ -67,7 +67,7 @@ namespace XCompose
             }
 
             // 基线:启动前已存在的 Chrome 顶层窗口句柄;之后只认本次新出现的窗口。
-            var baseline = new System.Collections.Generic.HashSet<long>(Win32.ListChromeTopWindows(Win32.ChromePids()));
+            var baseline = new HashSet<long>(Win32.ListChromeTopWindows(Win32.ChromePids()));
             long fgBefore = Win32.GetForegroundWindow().ToInt64();
 
             // 弹出窗口目标 URL:默认 X 的发推页,可经环境变量 XCOMPOSE_URL 覆盖。
@@ -122,13 +122,13 @@ namespace XCompose
                     break;
                 }
             }
-            long elapsedN = sw.ElapsedMilliseconds;
+            long elapsedMs = sw.ElapsedMilliseconds;
 
             if (target == 0)
             {
-                string m1 = "没抓到新窗口(页面可能已在 Chrome 打开,或加载较慢)。已尝试直接打开 " + targetUrl;
-                Log.Error(m1);
-                Notify("X 快速发帖:没抓到新窗口", m1, true);
+                string msg = "没抓到新窗口(页面可能已在 Chrome 打开,或加载较慢)。已尝试直接打开 " + targetUrl;
+                Log.Error(msg);
+                Notify("X 快速发帖:没抓到新窗口", msg, true);
                 return false;
             }
 
@@ -145,7 +145,7 @@ namespace XCompose
 
             Win32.RECT initial = Win32.GetWindowRectS((IntPtr)target);
             Log.Info(string.Format("新窗口 0x{0:X} 出现,耗时 {1}ms,初始 {2}x{3}(物理);系统缩放 {4:P0},目标物理 {5}x{6}@({7},{8})",
-                target, elapsedN, initial.Width, initial.Height, scale, width, height, left, top));
+                target, elapsedMs, initial.Width, initial.Height, scale, width, height, left, top));
 
             Win32.ShowWindow((IntPtr)target, SW_RESTORE);
             Win32.MoveWindow((IntPtr)target, left, top, width, height, true);
@@ -199,7 +199,7 @@ namespace XCompose
             Log.Info(string.Format("完成:物理 ({0},{1}) {2}x{3} / 逻辑 {4}x{5} @ ({6},{7});热键到窗口出现 {8}ms",
                 final.Left, final.Top, final.Width, final.Height,
                 (int)Math.Round(final.Width / scale), (int)Math.Round(final.Height / scale),
-                (int)Math.Round(final.Left / scale), (int)Math.Round(final.Top / scale), elapsedN));
+                (int)Math.Round(final.Left / scale), (int)Math.Round(final.Top / scale), elapsedMs));
 
             // SetForegroundWindow may fail without raising an error. Any exception from it is
             // ignored so that topmost handling still runs.
