@@ -440,18 +440,6 @@ namespace XCompose
             Log.Info("置顶守卫停止并取消置顶");
         }
 
-        public static void StopAndRelease()
-        {
-            long h;
-            lock (_lock) { h = _hwnd; _running = false; }
-            if (h != 0 && Win32.IsWindow((IntPtr)h))
-            {
-                try { Win32.SetWindowPos((IntPtr)h, Win32.HWND_NOTOPMOST, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE); }
-                catch { }
-            }
-            Log.Info("置顶守卫停止并取消置顶");
-        }
-
         private static void GuardLoop()
         {
             bool wasTopped = true;

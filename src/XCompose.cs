@@ -51,7 +51,7 @@ namespace XCompose
                     {
                         ComposeAction.ApplyTopMost((IntPtr)hwnd, c.AlwaysOnTop);
                         if (c.AlwaysOnTop) TopMostGuard.Start(hwnd);
-                        else TopMostGuard.StopAndRelease();
+                        else TopMostGuard.Stop();
                     }
                     if (miTopMost != null) miTopMost.Checked = c.AlwaysOnTop;
                     if (miAutoClose != null) miAutoClose.Checked = c.AutoCloseAfterPost;
@@ -154,7 +154,7 @@ namespace XCompose
                 }
                 else
                 {
-                    TopMostGuard.StopAndRelease();
+                    TopMostGuard.Stop();
                 }
             };
             menu.Items.Add(miTopMost);
