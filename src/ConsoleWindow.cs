@@ -131,9 +131,9 @@ namespace XCompose
             else
             {
                 int left = License.Remaining();
-                // The 3 is a literal and is not read from License, e.g. "免费版 · 剩 2/3 次". A licence
-                // takes precedence over admin mode, and admin over the free quota.
-                title = left > 0 ? string.Format("免费版 · 剩 {0}/{1} 次", left, 3) : "免费额度已用完";
+                // e.g. "免费版 · 剩 2/3 次". A licence takes precedence over admin mode, and admin
+                // over the free quota.
+                title = left > 0 ? string.Format("免费版 · 剩 {0}/{1} 次", left, License.FreeUses) : "免费额度已用完";
                 sub = "¥9.9 解锁永久不限次";
                 badge = left > 0 ? string.Format("剩 {0} 次", left) : "已用完";
                 tone = left > 0 ? "muted" : "red";

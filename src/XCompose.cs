@@ -17,7 +17,7 @@ namespace XCompose
     // ====================================================================
     internal class TrayApp : ApplicationContext
     {
-        const int HOTKEY_ID = 1;
+        internal const int HOTKEY_ID = 1;
 
         Config cfg;
         NotifyIcon tray;
@@ -296,7 +296,7 @@ namespace XCompose
         }
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == Win32.WM_HOTKEY && m.WParam.ToInt32() == 1)
+            if (m.Msg == Win32.WM_HOTKEY && m.WParam.ToInt32() == TrayApp.HOTKEY_ID)
             {
                 Action h = HotkeyPressed;
                 if (h != null) h();
