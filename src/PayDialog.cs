@@ -22,17 +22,17 @@ namespace XCompose
             ClientSize = new Size(560, 476);
             Font = new Font("微软雅黑", 9f);
 
-            var lb0 = new Label();
-            lb0.Text = "解锁永久版 ¥9.9，快捷键不限次数";
-            lb0.Font = new Font("微软雅黑", 12f, FontStyle.Bold);
-            lb0.SetBounds(24, 16, 512, 28);
-            Controls.Add(lb0);
+            var lbTitle = new Label();
+            lbTitle.Text = "解锁永久版 ¥9.9，快捷键不限次数";
+            lbTitle.Font = new Font("微软雅黑", 12f, FontStyle.Bold);
+            lbTitle.SetBounds(24, 16, 512, 28);
+            Controls.Add(lbTitle);
 
-            var lb1 = new Label();
-            lb1.ForeColor = Color.DimGray;
-            lb1.Text = "长按识别/截图扫码付款后，把你的设备码发给开发者获取激活码";
-            lb1.SetBounds(24, 50, 512, 20);
-            Controls.Add(lb1);
+            var lbPayHint = new Label();
+            lbPayHint.ForeColor = Color.DimGray;
+            lbPayHint.Text = "长按识别/截图扫码付款后，把你的设备码发给开发者获取激活码";
+            lbPayHint.SetBounds(24, 50, 512, 20);
+            Controls.Add(lbPayHint);
 
             // 左右两栏，避免两张码挤在一行导致底部文字被截断
             var wxBox = MakeQrBox("微信收款码", Path.Combine(Program.BaseDir,  "assets", "pay-wechat.png"), 24);
@@ -40,10 +40,10 @@ namespace XCompose
             Controls.Add(wxBox);
             Controls.Add(apBox);
 
-            var lb2 = new Label();
-            lb2.Text = "付款后在下方填入你的邮箱，一键通知开发者发码：";
-            lb2.SetBounds(24, 268, 420, 20);
-            Controls.Add(lb2);
+            var lbMailHint = new Label();
+            lbMailHint.Text = "付款后在下方填入你的邮箱，一键通知开发者发码：";
+            lbMailHint.SetBounds(24, 268, 420, 20);
+            Controls.Add(lbMailHint);
 
             var tbDev = new TextBox();
             tbDev.Text = License.MachineId();
@@ -58,10 +58,10 @@ namespace XCompose
             btnDev.Click += delegate { try { Clipboard.SetText(tbDev.Text); } catch { } };
             Controls.Add(btnDev);
 
-            var lb3 = new Label();
-            lb3.Text = "你的邮箱：";
-            lb3.SetBounds(24, 330, 120, 20);
-            Controls.Add(lb3);
+            var lbEmail = new Label();
+            lbEmail.Text = "你的邮箱：";
+            lbEmail.SetBounds(24, 330, 120, 20);
+            Controls.Add(lbEmail);
             tbEmail = new TextBox();
             tbEmail.Font = new Font("微软雅黑", 10f);
             tbEmail.SetBounds(112, 327, 240, 26);
@@ -72,10 +72,10 @@ namespace XCompose
             btnMail.Click += delegate { DoMailTo(); };
             Controls.Add(btnMail);
 
-            var lb4 = new Label();
-            lb4.Text = "收到邮件后，把激活码填到这里：";
-            lb4.SetBounds(24, 366, 280, 20);
-            Controls.Add(lb4);
+            var lbCodeHint = new Label();
+            lbCodeHint.Text = "收到邮件后，把激活码填到这里：";
+            lbCodeHint.SetBounds(24, 366, 280, 20);
+            Controls.Add(lbCodeHint);
             tbCode = new TextBox();
             tbCode.Font = new Font("Consolas", 10f);
             tbCode.SetBounds(24, 388, 380, 26);
