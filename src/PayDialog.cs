@@ -159,8 +159,8 @@ namespace XCompose
         }
 
         /// <summary>
-        /// Only the PictureBox is returned and added to the form. The caption Label built here is
-        /// hidden and never added to any container.
+        /// Builds the 240x180 payment QR PictureBox at x. Without a readable image it paints the
+        /// caption as a placeholder.
         /// </summary>
         private PictureBox MakeQrBox(string caption, string imgPath, int x)
         {
@@ -194,12 +194,6 @@ namespace XCompose
                 };
                 box.Refresh();
             }
-            var lb = new Label();
-            lb.Text = caption;
-            lb.TextAlign = ContentAlignment.MiddleCenter;
-            // Height 0 together with Visible = false means this label never shows.
-            lb.SetBounds(x, 256, 240, 0);
-            lb.Visible = false;
             return box;
         }
 
