@@ -56,9 +56,9 @@ namespace XCompose
                     if (t.Length > 0 && t.Length <= 120 && sampleOut != null && sampleOut.Count < sampleCount)
                     {
                         bool dup = false;
-                        foreach (var ex in sampleOut)
+                        foreach (var existing in sampleOut)
                         {
-                            if (ex == t) { dup = true; break; }
+                            if (existing == t) { dup = true; break; }
                         }
                         if (!dup) sampleOut.Add(t);
                     }
