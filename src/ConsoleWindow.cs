@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Text;
-using System.Windows.Automation;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
