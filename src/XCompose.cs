@@ -337,7 +337,7 @@ namespace XCompose
         }
     }
 
-    #region 自检(复核改动是否影响其它功能)
+    #region 自检
     // 打印/弹出一份检查清单
     internal static class SelfTest
     {
