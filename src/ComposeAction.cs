@@ -262,7 +262,7 @@ namespace XCompose
             Stopwatch sw = Stopwatch.StartNew();
             // The timeout has a floor of 30s, so smaller configured values still wait 30s. Seconds
             // are converted to milliseconds in long arithmetic.
-            long deadline = (long)Math.Max(30, cfg.PostWatchTimeoutSec) * 1000L;
+            long deadline = Math.Max(30, cfg.PostWatchTimeoutSec) * 1000L;
             string lastSignal = null;
             long signalSince = -1;
             int misses = 0;
